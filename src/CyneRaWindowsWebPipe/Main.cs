@@ -161,6 +161,7 @@ namespace RalvaRio
                 else
                 {
                     Log("Line was null");
+                    break;
                 }
             }
 

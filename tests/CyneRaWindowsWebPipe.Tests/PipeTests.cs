@@ -5,6 +5,7 @@ using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -76,7 +77,7 @@ namespace RalvaRio.Tests
                     var reader = new StreamReader(stream, Encoding.ASCII);
                     string head = "", line;
                     while ((line = reader.ReadLine()) != "") { head += line + "\n"; }
-                    var length = System.Text.RegularExpressions.Regex.Match(head, "Content-Length: (\\d+)");
+                    var length = Regex.Match(head, "Content-Length: (\\d+)");
                     var body = new char[length.Success ? int.Parse(length.Groups[1].Value) : 0];
                     reader.ReadBlock(body, 0, body.Length);
                     bool askCredentials = head.StartsWith("GET http://") && !head.Contains("Proxy-Authorization");
@@ -129,6 +130,15 @@ namespace RalvaRio.Tests
             Assert.StartsWith("GET / ", Body("2"));
             WaitFor("line doesn't match");
             Assert.Throws<TimeoutException>(() => Reply("1", 500));
+        }
+
+        [Fact]
+        public void StopsWhenTheHostDisconnects()
+        {
+            Start();
+            requests.Dispose();
+            WaitFor("We were disconnected");
+            Assert.Single(Regex.Matches(Output(), "Line was null"));
         }
 
         public void Dispose()
