@@ -32,6 +32,7 @@ namespace RalvaRio
             try
             {
                 logFile = new StreamWriter(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "..\\LocalLow\\CyneRa\\CyneRa 3D\\Webpipelog.txt"));
+                logFile.AutoFlush = true;
             }
             catch (Exception e)
             {

@@ -108,6 +108,7 @@ namespace RalvaRio.Tests
             Assert.StartsWith("GET /get ", Body("2"));
             Assert.StartsWith("GET /late ", Body("3"));
             WaitFor("Got bad timeout value");
+            Assert.Contains("[1] SendHttpRequest", File.ReadAllText(DataFile("Webpipelog.txt")));
         }
 
         [Fact]
