@@ -100,8 +100,8 @@ namespace RalvaRio
                     string[] parts2 = proxyHost.Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
                     if (parts2.Length > 1)
                     {
-                        proxyPort = parts2[1];
-                        proxyHost = parts2[0];
+                        proxyPort = parts2[parts2.Length - 1];
+                        proxyHost = string.Join(":", parts2, 0, parts2.Length - 1);
                     }
 
                     string fullProxy = proxyHost + ":" + proxyPort;

@@ -133,6 +133,20 @@ namespace RalvaRio.Tests
             Assert.Throws<TimeoutException>(() => Reply("1", 500));
         }
 
+        [Theory]
+        [InlineData("")]
+        [InlineData("http://")]
+        public void UsesTheProxyOfTheConfigFile(string scheme)
+        {
+            string proxy = Serve().Replace("http://", scheme);
+            File.WriteAllLines(DataFile("Webpipeconfig.txt"), new[] { "// proxy for the tests", "me@corp.example@" + proxy, "secret" });
+            Start();
+            Send("1 http://far.example/page 20   GET");
+            string request = Body("1");
+            Assert.StartsWith("GET http://far.example/page ", request);
+            Assert.Contains("Proxy-Authorization: Basic " + Base64("me@corp.example:secret") + "\n", request);
+        }
+
         [Fact]
         public void StopsWhenTheHostDisconnects()
         {
