@@ -156,7 +156,7 @@ namespace RalvaRio
                 string line = "";
                 if ((line = reader.ReadLine()) != null)
                 {
-                    Thread t = new Thread(() => { SendHttpWebRequest(line); });
+                    Thread t = new Thread(() => { try { SendHttpWebRequest(line); } catch (Exception e) { Log("Catch Exception " + e.ToString() + " for line " + line); } });
                     t.Start();
                 }
                 else

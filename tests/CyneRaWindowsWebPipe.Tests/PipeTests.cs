@@ -127,6 +127,8 @@ namespace RalvaRio.Tests
             string url = Serve();
             Start();
             Send("1 " + url + "/ 20  GET");
+            Send("3 " + url + "/ soon   GET");
+            WaitFor("for line 3 ");
             Send("2 " + url + "/ 20   GET");
             Assert.StartsWith("GET / ", Body("2"));
             WaitFor("line doesn't match");
