@@ -231,7 +231,7 @@ namespace RalvaRio
                     
                 Log("[" + id + "] SendHttpRequest with url " + url + " headerstr " + (headerString.Length < 100 ? headerString : "---" + headerString.Length + " bytes---")+", proxy: "+ usingProxy);
 
-                if (body != null && body.Length > 0)
+                if (method != "")
                 {
                     webRequest.Method = method;
                 }

@@ -96,7 +96,7 @@ namespace RalvaRio.Tests
             string url = Serve();
             Start();
             Send("1 " + url + "/post 20 Content-Type=text/plain&Accept=application/json&X-Custom=a%20b%26c " + Base64("hello") + " POST");
-            Send("2 " + url + "/get 20   GET");
+            Send("2 " + url + "/delete 20   DELETE");
             Send("3 " + url + "/late -1   GET");
 
             string post = Body("1");
@@ -105,7 +105,7 @@ namespace RalvaRio.Tests
             Assert.Contains("Accept: application/json\n", post);
             Assert.Contains("X-Custom: a b&c\n", post);
             Assert.EndsWith("\n\nhello", post);
-            Assert.StartsWith("GET /get ", Body("2"));
+            Assert.StartsWith("DELETE /delete ", Body("2"));
             Assert.StartsWith("GET /late ", Body("3"));
             WaitFor("Got bad timeout value");
             Assert.Contains("[1] SendHttpRequest", File.ReadAllText(DataFile("Webpipelog.txt")));
