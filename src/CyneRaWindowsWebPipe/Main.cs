@@ -289,6 +289,7 @@ namespace RalvaRio
                             catch (Exception e2) {
                                 Log("["+ id + "] Exception occurred reporting exception. " + e2.ToString());
                             }
+                            return;
                         }
                     }
                     
