@@ -202,7 +202,7 @@ namespace RalvaRio
                 byte[] body = System.Convert.FromBase64String(parts[4]);
                 string method = parts[5];
 
-                NamedPipeServerStream pipeServerStream = new NamedPipeServerStream("ME-WebPipe-" + id);
+                using NamedPipeServerStream pipeServerStream = new NamedPipeServerStream("ME-WebPipe-" + id);
 
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
 
