@@ -298,7 +298,7 @@ namespace RalvaRio
 
                 try
                 {
-                    WebResponse response = webRequest.GetResponse();
+                    using WebResponse response = webRequest.GetResponse();
 
                     Stream dataStream = response.GetResponseStream();
                 
@@ -323,6 +323,7 @@ namespace RalvaRio
                    
 
                     Log("[" + id + "] Catch Exception " + e.ToString() + " at 177. Is connected? " + pipeServerStream.IsConnected);
+                    (e as WebException)?.Response?.Close();
 
                     try
                     {
