@@ -60,7 +60,7 @@ namespace RalvaRio
                 // First check for the user proxy
                 string[] lines = configString.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
                 int lineCount = 0;
-                string list =  "";
+                string proxyLine =  "";
 
                 foreach (var line in lines)
                 {
@@ -68,7 +68,7 @@ namespace RalvaRio
 
                     if (lineCount == 0)
                     {
-                        list = line;
+                        proxyLine = line;
                     }
                     else
                     {
@@ -79,7 +79,7 @@ namespace RalvaRio
                 }
 
                 // Now lets split username password host:port
-                string[] parts = list.Split(new[] { "@" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] parts = proxyLine.Split(new[] { "@" }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length > 2)
                 {// user name has an @ in it, dammit
                     proxyUsername = parts[0] + "@" + parts[1];
@@ -97,11 +97,11 @@ namespace RalvaRio
 
                 if (proxyHost != "")
                 {
-                    string[] parts2 = proxyHost.Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (parts2.Length > 1)
+                    string[] hostParts = proxyHost.Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (hostParts.Length > 1)
                     {
-                        proxyPort = parts2[parts2.Length - 1];
-                        proxyHost = string.Join(":", parts2, 0, parts2.Length - 1);
+                        proxyPort = hostParts[hostParts.Length - 1];
+                        proxyHost = string.Join(":", hostParts, 0, hostParts.Length - 1);
                     }
 
                     string fullProxy = proxyHost + ":" + proxyPort;
