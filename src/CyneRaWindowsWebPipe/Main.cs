@@ -241,25 +241,25 @@ namespace RalvaRio
                 {
                     foreach (var headerLine in headerLines)
                     {
-                        string[] foundHeaders = headerLine.Split(new char[] { '=' });
-                        if (foundHeaders != null && foundHeaders.Length == 2)
+                        string[] headerParts = headerLine.Split(new char[] { '=' });
+                        if (headerParts != null && headerParts.Length == 2)
                         {
-                            string unescapedTheData = Uri.UnescapeDataString(foundHeaders[1]);
+                            string headerValue = Uri.UnescapeDataString(headerParts[1]);
 
-                            if (foundHeaders[0] == "Content-Type")
+                            if (headerParts[0] == "Content-Type")
                             {//HttpWebRequest class exposes a "ContentType" property, but it does not allow setting it via the Headers object even using "Content-Type". Constants are not available.
 
-                                webRequest.ContentType = unescapedTheData;
+                                webRequest.ContentType = headerValue;
                                 if (body.Length > 0) { webRequest.ContentLength = body != null ? body.Length : 0; }
                             }
-                            else if (foundHeaders[0] == "Accept")
+                            else if (headerParts[0] == "Accept")
                             {//HttpWebRequest class exposes an "Accept" property, but it does not allow setting it via the Headers object even using "Accept". Constants are not available.
 
-                                webRequest.Accept = unescapedTheData;
+                                webRequest.Accept = headerValue;
                             }
                             else
                             {
-                                webRequest.Headers.Add(foundHeaders[0], unescapedTheData);
+                                webRequest.Headers.Add(headerParts[0], headerValue);
                             }
                         }
                     }
