@@ -282,8 +282,7 @@ namespace RalvaRio
                                 pipeServerStream.WaitForConnection();
                                 
                                  StreamWriter writer = new StreamWriter(pipeServerStream);
-                                    string s = id + " Error " + e.ToString().Replace(' ', '_');
-                                writer.WriteLine(s);
+                                writer.WriteLine(id + " Error " + e.ToString().Replace(' ', '_'));
                                 writer.Flush();
                             }
                             catch (Exception e2) {
@@ -312,8 +311,7 @@ namespace RalvaRio
 
                     StreamWriter writer = new StreamWriter(pipeServerStream);
 
-                        string s = id + " OK " + Convert.ToBase64String(responseBytes);
-                        writer.WriteLine(s);
+                        writer.WriteLine(id + " OK " + Convert.ToBase64String(responseBytes));
                     writer.Flush();
 
                     Log("[" + id + "] response pipe disconnected for id " + id);
@@ -330,8 +328,7 @@ namespace RalvaRio
                         // Send the error to the pipe
                         pipeServerStream.WaitForConnection();
                              StreamWriter writer = new StreamWriter(pipeServerStream);
-                                string s = id + " Error " + e.ToString().Replace(' ', '_');
-                            writer.WriteLine(s);
+                            writer.WriteLine(id + " Error " + e.ToString().Replace(' ', '_'));
                             writer.Flush();
                     }
                     catch (Exception e2) {
